@@ -35,6 +35,7 @@ namespace PeldeBex.MapPins.Tests
             alice.Type("place 1 1 Icon0 One", "wait 1", "place 2 2 Icon0 Two");
             alice.Expect("[Message TopLeft] The shared pin list is full, so this pin stays private.");
             alice.Type("pins");
+            alice.Expect("'One' Icon0 at (1.0, 0.0, 1.0) shared");
             alice.Expect("'Two' Icon0 at (2.0, 0.0, 2.0) private");
         }
 
