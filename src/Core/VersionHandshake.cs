@@ -58,6 +58,7 @@ namespace PeldeBex.Core
         /// <summary>Runs every frame: drops the links that never answered.</summary>
         public static void Update()
         {
+            if (Waiting.Count == 0) return;
             foreach (var peer in Waiting.Where(kv => Time.unscaledTime >= kv.Value).Select(kv => kv.Key).ToList())
             {
                 Waiting.Remove(peer);
