@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace PeldeBex.MapPins
@@ -53,7 +52,7 @@ namespace PeldeBex.MapPins
         public void SendList(long target) =>
             Net.Send(target, Names.SyncRpc, PinWire.EncodeSync(new SyncMessage
             {
-                Mode = SyncMode.Replace, Pins = Store.Snapshot().ToList(),
+                Mode = SyncMode.Replace, Pins = Store.Snapshot(),
             }));
 
         private RejectReason? Check(long sender, AddRequest request)

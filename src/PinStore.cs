@@ -45,7 +45,7 @@ namespace PeldeBex.MapPins
 
         public int Count => _pins.Count;
 
-        public IReadOnlyList<SharedPin> Snapshot() => _pins.Values.ToList();
+        public List<SharedPin> Snapshot() => _pins.Values.ToList();
 
         public SharedPin Get(long id) => _pins.TryGetValue(id, out var pin) ? pin : null;
 
