@@ -229,8 +229,10 @@ namespace PeldeBex.MapPins
             if (Cancelled.Remove(token))
             {
                 // The pending entry here is the null-pin one left by OnLocalRemove, so nothing
-                // local needs restoring.
+                // local needs restoring. The mirror already holds the pin, so Reconcile must not
+                // add it back.
                 Pendings.RemoveAll(p => p.Token == token);
+                RecentlyRemoved[pin.Id] = Time.unscaledTime;
                 Net.TrySendToServer(Names.RemoveRpc, PinWire.EncodeRemove(
                     new RemoveRequest { Id = pin.Id }));
                 return;
