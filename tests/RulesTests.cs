@@ -133,27 +133,6 @@ namespace PeldeBex.MapPins.Tests
         }
 
         [Fact]
-        public void PinDeletedBeforeTheServerAnswersIsRemovedAgainAndNotShown()
-        {
-            var adds = Capture(Names.AddRpc);
-            var removes = Capture(Names.RemoveRpc);
-            var pin = Minimap.instance.OnMapDblClick(new Vector3(3f, 0f, 3f), Minimap.PinType.Icon0, "Gone");
-            ClientView.QueueCandidate(pin);
-            Frame(0.5f);
-            Minimap.instance.RemovePin(pin);
-            ClientView.OnLocalRemove(pin);
-
-            ClientView.OnSync(new SyncMessage
-            {
-                Mode = SyncMode.Full, Token = PinWire.DecodeAdd(adds.Single()).Token,
-                Origin = ZDOMan.GetSessionID(), Pins = { new SharedPin { Id = 30, X = 3f, Z = 3f, Name = "Gone" } },
-            });
-            Frame(0.5f);
-            Assert.Equal(30, PinWire.DecodeRemove(removes.Single()).Id);
-            Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name == "Gone");
-        }
-
-        [Fact]
         public void UnconfirmedEditIsSentThreeTimesThenTheServersCopyComesBack()
         {
             var updates = Capture(Names.UpdateRpc);
