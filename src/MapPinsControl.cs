@@ -116,9 +116,10 @@ namespace PeldeBex.MapPins
             {
                 return false;
             }
-            // The same 0–60 bounds as the config entry's range. Example: the default 1 s allows
+            // The same bounds as the config entry's range. Example: the default 1 s allows
             // the next ping one second later.
-            _nextPing = now + Mathf.Clamp(Plugin.Cfg.PingCooldownSeconds.Value, 0f, 60f);
+            _nextPing = now + Mathf.Clamp(Plugin.Cfg.PingCooldownSeconds.Value,
+                ModConfig.MinPingCooldown, ModConfig.MaxPingCooldown);
 
             // The game's own ping, which every client understands.
             Chat.instance.SendPing(worldPos);

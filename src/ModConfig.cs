@@ -8,7 +8,7 @@ namespace PeldeBex.MapPins
     internal sealed class ModConfig
     {
         /// <summary>
-        /// These bounds match the literals clamped in MapPinsControl.Ping. Change both together.
+        /// The config entry's range, and the bounds MapPinsControl.Ping clamps to.
         /// </summary>
         public const float MinPingCooldown = 0f;
         public const float MaxPingCooldown = 60f;
