@@ -1,5 +1,5 @@
 using System;
-using BepInEx.Configuration;
+using System.Collections.Generic;
 using UnityEngine;
 using PeldeBex.Core;
 
@@ -55,7 +55,7 @@ namespace PeldeBex.MapPins
         public static int ShownCount => ClientView.ShownCount;
 
         /// <summary>Local client's known copy; server's own list on a server.</summary>
-        public static System.Collections.Generic.IReadOnlyList<SharedPin> Snapshot()
+        public static IReadOnlyList<SharedPin> Snapshot()
         {
             return !ClientView.Enabled
                 ? ServerState.Service.Store.Snapshot()
@@ -109,7 +109,7 @@ namespace PeldeBex.MapPins
             if (!PingActive || Player.m_localPlayer == null || Chat.instance == null) return false;
             if (!PinRules.PositionOk(worldPos.x, worldPos.y, worldPos.z)) return false;
 
-            float now = UnityEngine.Time.unscaledTime;
+            float now = Time.unscaledTime;
             // The cooldown is checked after the position check, so a refused position does not use
             // it up.
             if (now < _nextPing)
@@ -166,8 +166,8 @@ namespace PeldeBex.MapPins
                 return true;
             }
             // A frame that fails every time says something at most every thirty seconds.
-            if (UnityEngine.Time.unscaledTime < _nextFault) return false;
-            _nextFault = UnityEngine.Time.unscaledTime + 30f;
+            if (Time.unscaledTime < _nextFault) return false;
+            _nextFault = Time.unscaledTime + 30f;
             Log.Error(what + " failed this frame: " + ex);
             return false;
         }
