@@ -421,7 +421,7 @@ namespace PeldeBex.MapPins
                 // Checked at send time, not at placement. A pin with an owner, an unsaved one, one
                 // already shared or pending, or one gone from the map is skipped. Turning
                 // ShareNewPins off also stops candidates already queued.
-                bool placed = Plugin.Cfg.ShareNewPins.Value
+                bool shareable = Plugin.Cfg.ShareNewPins.Value
                     && pin != null
                     && pin.m_save
                     && pin.m_ownerID == 0L
@@ -430,7 +430,7 @@ namespace PeldeBex.MapPins
                     && PinRules.TypeOk((int)pin.m_type)
                     && PinRules.PositionOk(pin.m_pos.x, pin.m_pos.y, pin.m_pos.z)
                     && map.m_pins.Contains(pin);
-                if (!placed) continue;
+                if (!shareable) continue;
 
                 int token = _nextToken++;
                 Pendings.Add(new Pending { Pin = pin, Token = token, At = Time.unscaledTime });
