@@ -176,9 +176,9 @@ namespace BepInEx.Configuration
         public ConfigFile(string path)
         {
             ConfigFilePath = path;
-            if (!System.IO.File.Exists(path)) return;
+            if (!File.Exists(path)) return;
             string section = "";
-            foreach (var raw in System.IO.File.ReadAllLines(path))
+            foreach (var raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
                 if (line.StartsWith("[")) section = line.Trim('[', ']');
@@ -220,7 +220,7 @@ namespace BepInEx.Configuration
                 foreach (var e in group)
                     lines.Add("## " + e.Description.Description + "\n" + e.Key + " = " + e.GetSerializedValue() + "\n");
             }
-            System.IO.File.WriteAllLines(ConfigFilePath, lines);
+            File.WriteAllLines(ConfigFilePath, lines);
         }
     }
 }

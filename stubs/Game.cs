@@ -332,7 +332,7 @@ public class ZNet : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        ZDOMan.s_sessionID = new System.Random().Next(1, int.MaxValue);
+        ZDOMan.s_sessionID = new Random().Next(1, int.MaxValue);
         ZRoutedRpc.instance = new ZRoutedRpc();
     }
 
